@@ -38,7 +38,6 @@ void ApplyAndShow(SkinDef skin)
 
 public static class CaptainBody
 {
-    // The game's CaptainBody prefab: a model with a default skin, 7 renderers and an armature of 64 bones.
     public static GameObject Build()
     {
         var body = new GameObject("CaptainBody");

@@ -1,4 +1,4 @@
-// Stand-in for BepInEx, the mod loader: the plugin attribute, the plugin base class and its console logger.
+// Stand-in for BepInEx, the mod loader, logging to the console.
 using System;
 using System.Reflection;
 

@@ -1,4 +1,4 @@
-// Stand-in for Risk of Rain 2, the game: its body catalog, language, skins and models, and its DynamicBone components.
+// Stand-in for Risk of Rain 2, the game, and its DynamicBone components.
 using System;
 using System.Collections.Generic;
 using System.Linq;

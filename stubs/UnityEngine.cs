@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: objects, a hierarchy of transforms, components, and assets read from a placeholder bundle.
+// Stand-in for the Unity engine, with assets read from a placeholder bundle.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -32,20 +32,19 @@ namespace RuneFoxMods.DynamicSkins
             orig(self, modelObject);
             try
             {
-                bool hasModifications = skinsWithModifications.Contains(self.nameToken);
-                if (hasModifications && !appliedByModel.ContainsKey(modelObject))
+                if (appliedByModel.TryGetValue(modelObject, out List<Action> applied))
+                {
+                    appliedByModel.Remove(modelObject);
+                    applied.Reverse();
+                    applied.ForEach(remove => remove());
+                }
+                if (skinsWithModifications.Contains(self.nameToken))
                 {
                     var removals = appliedByModel[modelObject] = new List<Action>();
                     foreach (Modification modification in modificationsBySkin[self.nameToken].Values)
                     {
                         removals.Add(Apply(modification, modelObject));
                     }
-                }
-                else if (!hasModifications && appliedByModel.TryGetValue(modelObject, out List<Action> applied))
-                {
-                    appliedByModel.Remove(modelObject);
-                    applied.Reverse();
-                    applied.ForEach(remove => remove());
                 }
             }
             catch (Exception ex)
@@ -55,7 +54,6 @@ namespace RuneFoxMods.DynamicSkins
             }
         }
 
-        // Puts the modification's part on the model, and gives back what takes it off again.
         private static Action Apply(Modification modification, GameObject model)
         {
             Transform[] modelBones = model.GetComponentsInChildren<Transform>(true);
@@ -102,7 +100,6 @@ namespace RuneFoxMods.DynamicSkins
             };
         }
 
-        // Each setting goes to the component's field of the same name and type.
         private static void CopySettings(object data, Component component)
         {
             foreach (FieldInfo setting in data.GetType().GetFields())

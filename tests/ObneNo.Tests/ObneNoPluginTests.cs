@@ -1,4 +1,5 @@
 using RoR2;
+using RuneFoxMods.DynamicSkins;
 using System;
 using System.IO;
 using System.Linq;
@@ -12,7 +13,6 @@ namespace ObneNo.Tests
 {
     public class ObneNoPluginTests
     {
-        // The plugin and the game are process-wide: the plugin is loaded once, on the example's Captain body.
         private static readonly GameObject body = CaptainBody.Build();
         private static readonly GameObject model = ModelOf(body);
         private static SkinDef[] Skins => model.GetComponent<ModelSkinController>().skins;
@@ -80,6 +80,21 @@ namespace ObneNo.Tests
             Assert.Equal(bones, bodyMesh.bones);
             Assert.All(dynamicBones, bone => Assert.False(bone.transform.parent));
             Assert.Empty(model.GetComponentsInChildren<DynamicBoneCollider>(true));
+        }
+
+        [Fact]
+        public void AnotherDynamicSkinSwapsTheDynamicParts()
+        {
+            SkinnedMeshRenderer bodyMesh = CaptainBody.Build().GetComponentsInChildren<SkinnedMeshRenderer>(true)[0];
+            var manager = new DynamicSkinManager();
+            AssetBundle bundle = AssetBundle.LoadFromStream(typeof(ObneNoPlugin).Assembly.GetManifestResourceStream("ObneNo.pelrozoobneno"));
+            foreach (SkinDef skin in Skins)
+            {
+                manager.AddSkinDef(skin);
+                manager.AddModification(skin.nameToken, 14, new Modification(skin == Skins[0] ? "ears1r.prefab" : "ears1l.prefab", "head", "", "", 14, true, bundle));
+                manager.SkinDefApply((_, _) => { }, skin, bodyMesh.transform.parent.gameObject);
+            }
+            Assert.Equal(new[] { "ears1l", "ears1l" }, new[] { bodyMesh.bones[14], bodyMesh.bones[4].Cast<Transform>().Single() }.Select(bone => bone.name));
         }
 
         [Fact]
