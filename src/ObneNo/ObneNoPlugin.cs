@@ -38,13 +38,13 @@ namespace ObneNo
             Instance = this;
             BeforeStart();
 
-            using (var assetStream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("ObneNo.pelrozoobneno"))
+            using (var assetStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("ObneNo.pelrozoobneno"))
             {
                 assetBundle = AssetBundle.LoadFromStream(assetStream);
             }
 
-            BodyCatalog.availability.CallWhenAvailable(new System.Action(BodyCatalogInit));
-            HookEndpointManager.Add(typeof(Language).GetMethod("LoadStrings"), new System.Action<System.Action<Language>, Language>(LanguageLoadStrings));
+            BodyCatalog.availability.CallWhenAvailable(BodyCatalogInit);
+            HookEndpointManager.Add(typeof(Language).GetMethod("LoadStrings"), (Action<Action<Language>, Language>)LanguageLoadStrings);
             ReplaceShaders();
 
             AfterStart();
@@ -241,7 +241,7 @@ namespace ObneNo
             }
         }
 
-        private static void TryCatchThrow(string message, System.Action action)
+        private static void TryCatchThrow(string message, Action action)
         {
             try
             {
